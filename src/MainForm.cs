@@ -140,6 +140,9 @@ namespace StlToStep {
             Controls.Add(header);
             body.BringToFront();
 
+            // The preview of the first file loads on a worker whose result is posted to this
+            // window, which needs its handle for that.
+            CreateHandle();
             AddFiles(initialFiles);
             UpdateStatus();
             InitializeSystemTheme();
