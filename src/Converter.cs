@@ -278,11 +278,7 @@ internal class Converter {
 		return Vec3.Dot(SurfaceNormal(s, region.Centroid), region.Normal) * (s.Convex ? 1 : -1) > 0.8;
 	}
 
-	static double Deviation(Surface s, Vec3 p) {
-		Vec3 d = p - s.Origin;
-		double h = Vec3.Dot(d, s.Axis);
-		return Math.Abs((d - s.Axis * h).Length - (s.Radius + h * s.Tan)) / Math.Sqrt(1 + s.Tan * s.Tan);
-	}
+	static double Deviation(Surface s, Vec3 p) { return Math.Abs(Signed(s, p)); }
 
 	/// <summary>Outward from the axis, tilted against the axis for a cone, as StepValidator has it.</summary>
 	static Vec3 SurfaceNormal(Surface s, Vec3 p) {
@@ -380,6 +376,7 @@ internal class Converter {
 		}
 	}
 
+	/// <summary>Distance to the surface, measured square to it; negative inside.</summary>
 	static double Signed(Surface s, Vec3 p) {
 		Vec3 d = p - s.Origin;
 		double h = Vec3.Dot(d, s.Axis);

@@ -46,7 +46,7 @@ internal static class StlReader {
 	}
 
 	static List<Vec3> ReadBinary(byte[] data, uint count) {
-		var result = new List<Vec3>((int)Math.Min(count * 3L, 30000000));
+		var result = new List<Vec3>((int)count * 3);
 		for (long t = 0; t < count; t++) {
 			int o = (int)(84 + 50 * t + 12);
 			for (int c = 0; c < 3; c++, o += 12) {
