@@ -87,7 +87,7 @@ namespace StlToStep {
             btnRemove = new RoundButton("Verwijderen", false) { Dock = DockStyle.Left, Width = 112 };
             btnRemove.Click += delegate { RemoveSelected(); };
             btnClear = new RoundButton("Lijst leegmaken", false) { Dock = DockStyle.Right, Width = 132 };
-            btnClear.Click += delegate { lstFiles.Items.Clear(); ShowSelected(); };
+            btnClear.Click += delegate { lstFiles.Items.Clear(); ShowSelected(); UpdateStatus(); };
             listFooter.Controls.Add(btnRemove); listFooter.Controls.Add(btnClear);
 
             filesCard.Controls.Add(lstFiles);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using Xunit;
 
 namespace StlToStep.Tests {
@@ -60,6 +61,69 @@ public class MainFormTests {
 				Assert.NotEqual(Theme.Background, form.BackColor);
 			}
 		} finally { Theme.SetDark(false); }
+	}
+
+	[Fact]
+	public void DroppedFoldersAddTheirStlFilesOnly() {
+		string dir = Meshes.TempDir();
+		string stl = Meshes.WriteAscii(Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "parts", "sub")).FullName, "part.stl"), Meshes.Cube());
+		File.WriteAllText(Path.Combine(dir, "notes.txt"), "no STL");
+		using (var form = new WindowJobs(() => false)) {
+			form.Drop(Path.Combine(dir, "parts"), Path.Combine(dir, "notes.txt"));
+			Assert.Equal(new[] { stl }, form.Files());
+		}
+	}
+
+	[Fact]
+	public void RemovingAndClearingKeepTheStatusLineInStep() {
+		string dir = Meshes.TempDir();
+		string one = Meshes.WriteAscii(Path.Combine(dir, "one.stl"), Meshes.Cube()), two = Meshes.WriteAscii(Path.Combine(dir, "two.stl"), Meshes.Cube());
+		using (var form = new WindowJobs(() => false, one, two)) {
+			form.Press("Verwijderen");
+			Assert.Equal(new[] { two }, form.Files());
+			Assert.Equal("1 bestand klaar om te converteren", form.Status().Text);
+			form.Press("Lijst leegmaken");
+			Assert.Empty(form.Files());
+			Assert.Equal("Nog geen bestanden toegevoegd", form.Status().Text);
+			Assert.False(form.Button("Converteren naar STEP").Enabled);
+		}
+	}
+
+	[Fact]
+	public void ThemeFollowsASystemSettingChange() {
+		bool dark = false;
+		try {
+			using (var form = new WindowJobs(() => dark)) {
+				Assert.False(Theme.IsDark);
+				dark = true;
+				form.SettingChanged();
+				Assert.True(Theme.IsDark);
+				Assert.Equal(Theme.Background, form.BackColor);
+			}
+		} finally { Theme.SetDark(false); }
+	}
+
+	/// <summary>Reaches the window's protected handlers the way the running program calls them.</summary>
+	class WindowJobs : MainForm {
+		public WindowJobs(Func<bool> dark, params string[] files) : base(files, dark) { }
+
+		public void Drop(params string[] paths) {
+			OnDragDrop(new DragEventArgs(new DataObject(DataFormats.FileDrop, paths), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
+		}
+
+		public RoundButton Button(string text) { return Find<RoundButton>(this).Single(b => b.Text == text); }
+
+		public void Press(string text) { InvokeOnClick(Button(text), EventArgs.Empty); }
+
+		public Label Status() { return Find<Label>(Button("Converteren naar STEP").Parent).Single(); }
+
+		public IEnumerable<string> Files() { return Find<ListBox>(this).Single().Items.Cast<FileEntry>().Select(e => e.Path); }
+
+		public void SettingChanged() {
+			Message setting = Message.Create(Handle, 0x1A, IntPtr.Zero, IntPtr.Zero);
+			WndProc(ref setting);
+			Application.DoEvents();
+		}
 	}
 
 	static IEnumerable<T> Find<T>(System.Windows.Forms.Control c) {
