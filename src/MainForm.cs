@@ -484,7 +484,7 @@ namespace StlToStep {
             drop.Hint = value ? "conversie bezig…" : "of klik om bestanden te kiezen";
             drop.Invalidate();
             btnConvert.Text = value ? "Bezig…" : "Converteren naar STEP";
-            UseWaitCursor = false;
+            UseWaitCursor = value;
         }
 
         void StartConversion() {
@@ -701,9 +701,10 @@ namespace StlToStep {
         protected override void WndProc(ref Message message) {
             int code = message.Msg;
             base.WndProc(ref message);
-            // 0x1A is the system setting-change notification. Both codes trigger the same
-            // comparison, so an extra message costs one preference read and nothing more.
-            if (code == 0x1A || code == 0x0312) {
+            // 0x1A is the system setting-change notification and 0x31A the theme change. Both
+            // codes trigger the same comparison, so an extra message costs one preference read and
+            // nothing more.
+            if (code == 0x1A || code == 0x031A) {
                 if (themeReady && IsHandleCreated && !Disposing && !IsDisposed && appliedDark != readSystemTheme())
                     BeginInvoke(new Action(RefreshSystemTheme));
             }
