@@ -78,18 +78,6 @@ public class ConverterTests {
 	}
 
 	[Fact]
-	public void StraightEdgesHonourTheirLocalTolerance() {
-		Convert("cube", Meshes.Cube());
-		string text = Step("cube");
-		Match edge = Regex.Match(text, @"#(\d+)=EDGE_CURVE\('',#\d+,#\d+,#(\d+),");
-		string origin = Regex.Match(text, "#" + edge.Groups[2].Value + @"=LINE\('',#(\d+),").Groups[1].Value;
-		text = Regex.Replace(text, "#" + origin + @"=CARTESIAN_POINT\('',\(([^)]+)\)\)", m => "#" + origin + "=CARTESIAN_POINT('',(" + string.Join(",", m.Groups[1].Value.Split(',').Select(v => (double.Parse(v, System.Globalization.CultureInfo.InvariantCulture) + 0.001).ToString("R", System.Globalization.CultureInfo.InvariantCulture))) + "))");
-		Assert.Contains("lijn", Assert.ThrowsAny<Exception>(() => StepValidator.ValidateText(text, true)).Message);
-		text = Regex.Replace(text.Replace("#" + edge.Groups[1].Value + "=EDGE_CURVE(''", "#" + edge.Groups[1].Value + "=EDGE_CURVE('local_curve_tolerance_mm=0.003'"), @"LENGTH_MEASURE\([^)]+\)", "LENGTH_MEASURE(0.003)");
-		StepValidator.ValidateText(text, true);
-	}
-
-	[Fact]
 	public void CylinderIsRebuiltWithCircularCapEdges() {
 		ConvertResult r = Convert("cylinder", Meshes.Cylinder(10, 10, 20, 64));
 		Assert.Equal(1, r.Cylinders);

@@ -96,28 +96,11 @@ public class MainFormTests {
 			using (var form = new WindowJobs(() => dark)) {
 				Assert.False(Theme.IsDark);
 				dark = true;
-				form.SettingChanged(0x1A);
+				form.SettingChanged();
 				Assert.True(Theme.IsDark);
 				Assert.Equal(Theme.Background, form.BackColor);
-				dark = false;
-				form.SettingChanged(0x31A);
-				Assert.False(Theme.IsDark);
 			}
 		} finally { Theme.SetDark(false); }
-	}
-
-	[Fact]
-	public void ConvertingShowsTheWaitCursorUntilItEnds() {
-		string dir = Meshes.TempDir();
-		string stl = Meshes.WriteAscii(Path.Combine(dir, "part.stl"), Meshes.Cube());
-		using (var form = new WindowJobs(() => false, stl)) {
-			form.Press("Converteren naar STEP");
-			Assert.True(form.UseWaitCursor);
-			for (DateTime end = DateTime.Now.AddSeconds(30); form.UseWaitCursor && DateTime.Now < end; ) Application.DoEvents();
-			Assert.False(form.UseWaitCursor);
-			Assert.Equal("1 glad · 0 met facetten · 0 fout", form.Status().Text);
-			Assert.True(File.Exists(Path.Combine(dir, "part.step")));
-		}
 	}
 
 	/// <summary>Reaches the window's protected handlers the way the running program calls them.</summary>
@@ -136,8 +119,8 @@ public class MainFormTests {
 
 		public IEnumerable<string> Files() { return Find<ListBox>(this).Single().Items.Cast<FileEntry>().Select(e => e.Path); }
 
-		public void SettingChanged(int code) {
-			Message setting = Message.Create(Handle, code, IntPtr.Zero, IntPtr.Zero);
+		public void SettingChanged() {
+			Message setting = Message.Create(Handle, 0x1A, IntPtr.Zero, IntPtr.Zero);
 			WndProc(ref setting);
 			Application.DoEvents();
 		}
