@@ -37,18 +37,21 @@ internal class PreviewControl : Control {
 		get { return mesh; }
 		set {
 			mesh = value;
-			if (frame != null) frame.Dispose(); frame = null;
+			DropFrame();
 			Invalidate();
 		}
 	}
 
 	public void ResetView() {
 		azimuth = -55; elevation = 28; zoom = 1;
-		if (frame != null) frame.Dispose(); frame = null;
+		DropFrame();
 		Invalidate();
 	}
 
-	public void RefreshTheme() { if (frame != null) frame.Dispose(); frame = null; Invalidate(); }
+	public void RefreshTheme() { DropFrame(); Invalidate(); }
+
+	/// <summary>Releases the cached frame, so the next paint renders a new one.</summary>
+	void DropFrame() { if (frame != null) frame.Dispose(); frame = null; }
 
 	protected override void OnMouseDown(MouseEventArgs e) {
 		Focus();
@@ -61,21 +64,21 @@ internal class PreviewControl : Control {
 			// Elevation stays within ±89 degrees so the view never becomes parallel to the Z axis,
 			// where the right vector from the cross product would vanish.
 			elevation = Math.Max(-89, Math.Min(89, dragEl + (e.Y - dragStart.Y) * 0.5));
-			if (frame != null) frame.Dispose(); frame = null; Invalidate();
+			DropFrame(); Invalidate();
 		}
 		base.OnMouseMove(e);
 	}
-	protected override void OnMouseUp(MouseEventArgs e) { dragging = false; if (frame != null) frame.Dispose(); frame = null; Invalidate(); base.OnMouseUp(e); }
+	protected override void OnMouseUp(MouseEventArgs e) { dragging = false; DropFrame(); Invalidate(); base.OnMouseUp(e); }
 	protected override void OnMouseWheel(MouseEventArgs e) {
 		// Each wheel notch scales zoom by 1.15 either way, kept between 0.3 and 12.
 		zoom = Math.Max(0.3, Math.Min(12, zoom * (e.Delta > 0 ? 1.15 : 1 / 1.15)));
-		if (frame != null) frame.Dispose(); frame = null; Invalidate(); base.OnMouseWheel(e);
+		DropFrame(); Invalidate(); base.OnMouseWheel(e);
 	}
 	protected override void OnDoubleClick(EventArgs e) { ResetView(); base.OnDoubleClick(e); }
 	/// <summary>
 	/// Only drops the frame; the ResizeRedraw style triggers the repaint.
 	/// </summary>
-	protected override void OnResize(EventArgs e) { if (frame != null) frame.Dispose(); frame = null; base.OnResize(e); }
+	protected override void OnResize(EventArgs e) { DropFrame(); base.OnResize(e); }
 
 	protected override void OnPaint(PaintEventArgs e) {
 		var g = e.Graphics;
