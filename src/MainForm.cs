@@ -421,7 +421,7 @@ namespace StlToStep {
                 Dispatch(delegate() {
                     entry.Loading = false;
                     entry.Source = mesh;
-                    if (lstFiles.SelectedItem != (object)entry) return;
+                    if (lstFiles.SelectedItem != entry) return;
                     if (mesh == null) { preview.Message = "Voorbeeld niet beschikbaar: " + error; preview.Invalidate(); return; }
                     // A conversion result that arrived while this file was loading takes
                     // precedence over the raw mesh.
@@ -570,7 +570,7 @@ namespace StlToStep {
                                 r.Solid ? "Solid" : "Oppervlak", r.Faces, r.Cylinders, facets ? " · " + r.TriangularFaces + " driehoekvlakken" : "");
                             entry.Result = mesh;
                             lstFiles.Invalidate();
-                            if (lstFiles.SelectedItem == (object)entry) preview.Mesh = mesh;
+                            if (lstFiles.SelectedItem == entry) preview.Mesh = mesh;
                         });
                     } catch (IncompleteReconstructionException ex) {
                         failCount++;
@@ -591,17 +591,15 @@ namespace StlToStep {
                     int done = i + 1;
                     Dispatch(delegate { progress.Value = done; });
                 }
-                // Snapshot of the final counts for the closing delegate.
-                int okCount2 = okCount, facetCount2 = facetCount, failCount2 = failCount;
                 Dispatch(delegate {
-                    Log(string.Format("{0} glad, {1} met facetten, {2} fout.", okCount2, facetCount2, failCount2));
+                    Log(string.Format("{0} glad, {1} met facetten, {2} fout.", okCount, facetCount, failCount));
                     // SetBusy(false) must come first, because UpdateStatus returns early while
                     // busy.
                     SetBusy(false);
                     UpdateStatus();
                     // Failures open the log so their messages are seen. A log the user already
                     // opened is left as it is.
-                    if (failCount2 > 0 && !logPanel.Visible) { logPanel.Visible = true; btnLog.Text = "Log verbergen"; }
+                    if (failCount > 0 && !logPanel.Visible) { logPanel.Visible = true; btnLog.Text = "Log verbergen"; }
                 });
             });
             worker.IsBackground = true;
