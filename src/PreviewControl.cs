@@ -129,7 +129,7 @@ internal class PreviewControl : Control {
 
 	Bitmap Render(int w, int h) {
 		var b = new Bitmap(w, h, PixelFormat.Format32bppArgb);
-		var px = new int[w * h];
+		var pixels = new int[w * h];
 		var zb = new float[w * h];
 		for (int i = 0; i < zb.Length; i++) zb[i] = float.MinValue;
 		double az = azimuth * Math.PI / 180, el = elevation * Math.PI / 180;
@@ -151,7 +151,7 @@ internal class PreviewControl : Control {
 		// The model's half-diagonal fills 42% of the width or half the height, whichever is
 		// smaller, times zoom; for a 500x400 bitmap and scale 10, f is 20 pixels per unit at zoom
 		// 1.
-		double f = Math.Min(w * 0.84, h * 1.0) * 0.5 / scale * zoom;
+		double f = Math.Min(w * 0.84, h) * 0.5 / scale * zoom;
 		var sx = new float[n]; var sy = new float[n]; var sdepth = new float[n];
 		for (int i = 0; i < n; i++) {
 			var p = mesh.At(i) - mid;
@@ -175,17 +175,17 @@ internal class PreviewControl : Control {
 			var tint = kind == TriangleKind.Smooth ? SmoothColor : kind == TriangleKind.Facet ? FacetColor :
 				kind == 255 ? NeutralColor : PlanarColor;
 			double shade = 0.42 + 0.58 * ambient;
-			int r = Clamp(tint.R * shade + 255 * rim), g2 = Clamp(tint.G * shade + 255 * rim), bl = Clamp(tint.B * shade + 255 * rim);
-			int fill = unchecked((int)0xFF000000) | r << 16 | g2 << 8 | bl;
+			int red = Clamp(tint.R * shade + 255 * rim), green = Clamp(tint.G * shade + 255 * rim), blue = Clamp(tint.B * shade + 255 * rim);
+			int fill = unchecked((int)0xFF000000) | red << 16 | green << 8 | blue;
 			// The outline is the fill color at 40% brightness.
-			int edgeLine = unchecked((int)0xFF000000) | (r * 2 / 5) << 16 | (g2 * 2 / 5) << 8 | (bl * 2 / 5);
-			Raster(px, zb, w, h, sx[i0], sy[i0], sdepth[i0], sx[i1], sy[i1], sdepth[i1], sx[i2], sy[i2], sdepth[i2], fill, edgeLine,
+			int edgeLine = unchecked((int)0xFF000000) | (red * 2 / 5) << 16 | (green * 2 / 5) << 8 | (blue * 2 / 5);
+			Raster(pixels, zb, w, h, sx[i0], sy[i0], sdepth[i0], sx[i1], sy[i1], sdepth[i1], sx[i2], sy[i2], sdepth[i2], fill, edgeLine,
 				mesh.Feature[3 * t], mesh.Feature[3 * t + 1], mesh.Feature[3 * t + 2]);
 		}
 		var data = b.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
 		// Each pixel is an ARGB int matching Format32bppArgb, and rows are copied back to back, so
 		// this relies on the stride being exactly 4 * w.
-		System.Runtime.InteropServices.Marshal.Copy(px, 0, data.Scan0, px.Length);
+		System.Runtime.InteropServices.Marshal.Copy(pixels, 0, data.Scan0, pixels.Length);
 		b.UnlockBits(data);
 		return b;
 	}
@@ -197,7 +197,7 @@ internal class PreviewControl : Control {
 	/// edge is drawn in the darker outline color instead of the surface color, so box edges, feature
 	/// lines and the borders between rebuilt surfaces are visible at a glance.
 	/// </summary>
-	static void Raster(int[] px, float[] zb, int w, int h, float ax, float ay, float az, float bx, float by, float bz,
+	static void Raster(int[] pixels, float[] zb, int w, int h, float ax, float ay, float az, float bx, float by, float bz,
 			float cx, float cy, float cz, int color, int edgeColor, bool eab, bool ebc, bool eca) {
 		// Twice the signed screen area of the triangle; its sign follows the winding, and dividing
 		// by it in the barycentric terms gives weights that are positive inside for either
@@ -219,9 +219,9 @@ internal class PreviewControl : Control {
 		for (int y = minY; y <= maxY; y++) {
 			float py = y + 0.5f;
 			for (int x = minX; x <= maxX; x++) {
-				float pxx = x + 0.5f;
-				float l0 = ((by - cy) * (pxx - cx) + (cx - bx) * (py - cy)) / denom;
-				float l1 = ((cy - ay) * (pxx - cx) + (ax - cx) * (py - cy)) / denom;
+				float px = x + 0.5f;
+				float l0 = ((by - cy) * (px - cx) + (cx - bx) * (py - cy)) / denom;
+				float l1 = ((cy - ay) * (px - cx) + (ax - cx) * (py - cy)) / denom;
 				float l2 = 1 - l0 - l1;
 				// The small negative tolerance lets pixels exactly on a shared side pass for both
 				// neighbours, so no hairline gaps open between triangles.
@@ -236,7 +236,7 @@ internal class PreviewControl : Control {
 				// Weight l0 belongs to vertex a, so it measures distance to side bc; each weight
 				// is paired with the flag of the side opposite its vertex.
 				bool edge = (ebc && l0 * pa < 0.9f) || (eca && l1 * pb < 0.9f) || (eab && l2 * pc < 0.9f);
-				px[i] = edge ? edgeColor : color;
+				pixels[i] = edge ? edgeColor : color;
 			}
 		}
 	}
