@@ -59,7 +59,7 @@ internal static class StepValidator {
   if (shellObjects != 1 || faces.Count == 0 || (requireSolid && solidObjects != 1) || (!requireSolid && solidObjects != 0)) throw Invalid("precies een shell en passend solid/surface-model vereist");
   // Every face must belong to the single shell exactly once.
   if (shells.Count != faces.Count || new HashSet<int>(shells).Count != faces.Count) throw Invalid("shell bevat dubbele of ontbrekende vlakken"); foreach (int id in shells) if (!faces.Contains(id)) throw Invalid("shell verwijst niet naar een vlak");
-  Dictionary<int,List<Use>> uses = new Dictionary<int,List<Use>>(); Dictionary<int,HashSet<int>> neighbors = new Dictionary<int,HashSet<int>>(); Dictionary<int,HashSet<int>> vertices = new Dictionary<int,HashSet<int>>(); double mass = 0; Vec3 first = new Vec3();
+  Dictionary<int,List<Use>> uses = new Dictionary<int,List<Use>>(); Dictionary<int,HashSet<int>> neighbors = new Dictionary<int,HashSet<int>>(); Dictionary<int,HashSet<int>> vertices = new Dictionary<int,HashSet<int>>(); double volume = 0; Vec3 first = new Vec3();
   bool firstSet = false;
   foreach (int faceId in faces) {
    neighbors[faceId] = new HashSet<int>(); Entity face = entities[faceId];
@@ -71,11 +71,11 @@ internal static class StepValidator {
    // text is cut at its final comma and re-closed with ")" so the second-to-last number can be
    // read. For a cone the last number is the half-angle and must stay below pi/2 so that tan stays
    // finite; for a torus it is the minor radius, which must be smaller than the major radius.
-   Vec3[] axis = Axis(entities,surface.Refs[0]); double cylinderRadius=0, coneSlope=0, coneCos=1, torusMinor=0, coneSin=0; if(surface.Type=="CYLINDRICAL_SURFACE") cylinderRadius=LastNumber(surface.Text); if(surface.Type=="CONICAL_SURFACE" || surface.Type=="TOROIDAL_SURFACE"){ double angle=LastNumber(surface.Text); cylinderRadius=LastNumber(surface.Text.Substring(0,surface.Text.LastIndexOf(','))+")"); if(surface.Type=="TOROIDAL_SURFACE"){ torusMinor=angle; if(torusMinor>=cylinderRadius) throw Invalid("niet-ondersteunde torus"); } else { if(angle>= Math.PI/2) throw Invalid("ongeldige kegelhoek"); coneSlope=Math.Tan(angle); coneCos=Math.Cos(angle); coneSin=Math.Sin(angle);} }
+   Vec3[] axis = Axis(entities,surface.Refs[0]); double radius=0, coneSlope=0, coneCos=1, torusMinor=0, coneSin=0; if(surface.Type=="CYLINDRICAL_SURFACE") radius=LastNumber(surface.Text); if(surface.Type=="CONICAL_SURFACE" || surface.Type=="TOROIDAL_SURFACE"){ double angle=LastNumber(surface.Text); radius=LastNumber(surface.Text.Substring(0,surface.Text.LastIndexOf(','))+")"); if(surface.Type=="TOROIDAL_SURFACE"){ torusMinor=angle; if(torusMinor>=radius) throw Invalid("niet-ondersteunde torus"); } else { if(angle>= Math.PI/2) throw Invalid("ongeldige kegelhoek"); coneSlope=Math.Tan(angle); coneCos=Math.Cos(angle); coneSin=Math.Sin(angle);} }
    // The surface normal points radially outward from the axis; for a torus it points away from the
    // nearest spine point. A cylinder has coneCos 1 and coneSin 0, so it gets the plain radial
    // direction.
-   Func<Vec3,Vec3> normal=q=>{Vec3 v=q-axis[0]; double h=Vec3.Dot(v,axis[1]); Vec3 u=(v-axis[1]*h).Normalized(); return torusMinor>0?(v-u*cylinderRadius).Normalized():u*coneCos-axis[1]*coneSin;};
+   Func<Vec3,Vec3> normal=q=>{Vec3 v=q-axis[0]; double h=Vec3.Dot(v,axis[1]); Vec3 u=(v-axis[1]*h).Normalized(); return torusMinor>0?(v-u*radius).Normalized():u*coneCos-axis[1]*coneSin;};
    int outer = 0; List<List<Vec3>> loops = new List<List<Vec3>>();
    for (int bound = 0; bound < face.Refs.Length - 1; bound++) {
     Entity wrapper = entities[face.Refs[bound]]; if (wrapper.Type == "FACE_OUTER_BOUND") outer++; else if (wrapper.Type != "FACE_BOUND") throw Invalid("ongeldige vlakbegrenzing"); if (!wrapper.Text.EndsWith(",.T.)")) throw Invalid("niet-ondersteunde lusorientatie");
@@ -98,21 +98,21 @@ internal static class StepValidator {
     // the distance to the spine circle minus the minor radius, and a cylinder or cone the radial
     // gap times cos(angle). For example, a cone with radius 10, slope 0.5 and a point at height 2
     // expects a radial distance of 11.
-    foreach (Vec3 checkedPoint in ordered) { Vec3 v=checkedPoint-axis[0]; double height=Vec3.Dot(v,axis[1]); Vec3 side=v-axis[1]*height; double radial=side.Length; double error=cylinderRadius==0?Math.Abs(height):(torusMinor>0?Math.Abs(Math.Sqrt((radial-cylinderRadius)*(radial-cylinderRadius)+height*height)-torusMinor):Math.Abs(radial-(cylinderRadius+height*coneSlope))*coneCos); if(error>localSurfaceTolerance) throw Invalid("rand ligt buiten zijn oppervlak: " + error.ToString("G6", CultureInfo.InvariantCulture) + " mm"); }
+    foreach (Vec3 checkedPoint in ordered) { Vec3 v=checkedPoint-axis[0]; double height=Vec3.Dot(v,axis[1]); Vec3 side=v-axis[1]*height; double radial=side.Length; double error=radius==0?Math.Abs(height):(torusMinor>0?Math.Abs(Math.Sqrt((radial-radius)*(radial-radius)+height*height)-torusMinor):Math.Abs(radial-(radius+height*coneSlope))*coneCos); if(error>localSurfaceTolerance) throw Invalid("rand ligt buiten zijn oppervlak: " + error.ToString("G6", CultureInfo.InvariantCulture) + " mm"); }
     // Twice the signed polygon area in the plane frame must be positive for the outer bound and
     // negative for a hole. When the face's sense flag is not .T., the sign is flipped first. A
     // zero area is rejected because its sign means nothing.
-    if (cylinderRadius==0) { double twice=0; Vec3 apex=ordered[0]; for(int i=1;i+1<ordered.Count;i++) twice += Vec3.Dot(Vec3.Cross(ordered[i]-apex,ordered[i+1]-apex),axis[1]); bool sameAsPlane=face.Text.EndsWith(",.T.)"); if(!sameAsPlane) twice=-twice; if(Math.Abs(twice)<1e-16 || (twice>0) != (wrapper.Type=="FACE_OUTER_BOUND")) throw Invalid("verkeerde buitenrand/gatorientatie"); CheckCrossings(ordered,axis[2],Vec3.Cross(axis[1],axis[2]));}
-    if(cylinderRadius>0)
+    if (radius==0) { double twice=0; Vec3 apex=ordered[0]; for(int i=1;i+1<ordered.Count;i++) twice += Vec3.Dot(Vec3.Cross(ordered[i]-apex,ordered[i+1]-apex),axis[1]); bool sameAsPlane=face.Text.EndsWith(",.T.)"); if(!sameAsPlane) twice=-twice; if(Math.Abs(twice)<1e-16 || (twice>0) != (wrapper.Type=="FACE_OUTER_BOUND")) throw Invalid("verkeerde buitenrand/gatorientatie"); CheckCrossings(ordered,axis[2],Vec3.Cross(axis[1],axis[2]));}
+    if(radius>0)
 {Vec3 area=new Vec3(), center=new Vec3(), normalSum=new Vec3(); Vec3 apex=ordered[0]; for(int i=0;i<ordered.Count;i++){area += Vec3.Cross(ordered[i]-apex,ordered[(i+1)%ordered.Count]-apex); center += ordered[i]; normalSum += normal(ordered[i]);}center *= 1.0/ordered.Count; double orient=Vec3.Dot(area,normalSum)*(face.Text.EndsWith(",.T.)")?1:-1); if(Math.Abs(orient)<1e-16 || (orient>0) != (wrapper.Type=="FACE_OUTER_BOUND")) throw Invalid("gekromd vlak (" + surface.Type + ") heeft verkeerde orientatie");}
     // Each loop's triangle fan adds signed tetrahedron volumes measured from one shared point.
     // Over a closed, consistently oriented shell this total is the enclosed volume, and a positive
     // result means the normals point outward.
-    loops.Add(ordered); if(!firstSet){first=ordered[0];firstSet=true;} for (int i=1;i+1<ordered.Count;i++) mass += Vec3.Dot(ordered[0]-first,Vec3.Cross(ordered[i]-first,ordered[i+1]-first))/6;
+    loops.Add(ordered); if(!firstSet){first=ordered[0];firstSet=true;} for (int i=1;i+1<ordered.Count;i++) volume += Vec3.Dot(ordered[0]-first,Vec3.Cross(ordered[i]-first,ordered[i+1]-first))/6;
    }
    if (outer != 1) throw Invalid("vlak heeft niet precies een buitenrand");
    // Only the first point of each hole is tested against the outer loop.
-   if (cylinderRadius==0 && loops.Count > 1) for (int i=1;i<loops.Count;i++) if(!Inside(loops[0],loops[i][0],axis[2],Vec3.Cross(axis[1],axis[2]))) throw Invalid("gat ligt buiten het vlak");
+   if (radius==0 && loops.Count > 1) for (int i=1;i<loops.Count;i++) if(!Inside(loops[0],loops[i][0],axis[2],Vec3.Cross(axis[1],axis[2]))) throw Invalid("gat ligt buiten het vlak");
   }
   if (uses.Count != edges.Count) throw Invalid("ongebruikte topologische randen");
   // In a closed solid every edge is used exactly twice, by two different faces and in opposite
@@ -128,8 +128,8 @@ internal static class StepValidator {
    foreach (List<Use> pair in uses.Values) foreach(int cornerId in new[]{pair[0].Start,pair[0].End}){ List<List<Use>> incident; if(!vertexEdges.TryGetValue(cornerId,out incident)){incident=new List<List<Use>>(); vertexEdges.Add(cornerId,incident);} incident.Add(pair);}
    // The faces around each vertex must form one chain linked by shared edges through that vertex.
    // A vertex where two separate fans of faces meet is rejected.
-   foreach(KeyValuePair<int,HashSet<int>> item in vertices){ HashSet<int> local=new HashSet<int>(); Queue<int> local2=new Queue<int>(); foreach(int face in item.Value){local2.Enqueue(face); local.Add(face); break;} while(local2.Count>0){int face=local2.Dequeue(); foreach(List<Use> pair in vertexEdges[item.Key]){if((pair[0].Start==item.Key || pair[0].End==item.Key) && (pair[0].Face==face || pair[1].Face==face)) foreach(Use use in pair) if(local.Add(use.Face)) local2.Enqueue(use.Face);}} if(local.Count != item.Value.Count) throw Invalid("niet-manifold hoekpunt");}
-   if (!(mass > 1e-15)) throw Invalid("nulvolume of binnenstebuiten georienteerde shell");
+   foreach(KeyValuePair<int,HashSet<int>> item in vertices){ HashSet<int> reached=new HashSet<int>(); Queue<int> pending=new Queue<int>(); foreach(int face in item.Value){pending.Enqueue(face); reached.Add(face); break;} while(pending.Count>0){int face=pending.Dequeue(); foreach(List<Use> pair in vertexEdges[item.Key]){if((pair[0].Start==item.Key || pair[0].End==item.Key) && (pair[0].Face==face || pair[1].Face==face)) foreach(Use use in pair) if(reached.Add(use.Face)) pending.Enqueue(use.Face);}} if(reached.Count != item.Value.Count) throw Invalid("niet-manifold hoekpunt");}
+   if (!(volume > 1e-15)) throw Invalid("nulvolume of binnenstebuiten georienteerde shell");
   }
  }
  static bool Inside(List<Vec3> loop, Vec3 point, Vec3 x, Vec3 y) {
