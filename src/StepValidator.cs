@@ -104,7 +104,7 @@ internal static class StepValidator {
     // zero area is rejected because its sign means nothing.
     if (radius==0) { double twice=0; Vec3 apex=ordered[0]; for(int i=1;i+1<ordered.Count;i++) twice += Vec3.Dot(Vec3.Cross(ordered[i]-apex,ordered[i+1]-apex),axis[1]); bool sameAsPlane=face.Text.EndsWith(",.T.)"); if(!sameAsPlane) twice=-twice; if(Math.Abs(twice)<1e-16 || (twice>0) != (wrapper.Type=="FACE_OUTER_BOUND")) throw Invalid("verkeerde buitenrand/gatorientatie"); CheckCrossings(ordered,axis[2],Vec3.Cross(axis[1],axis[2]));}
     if(radius>0)
-{Vec3 area=new Vec3(), center=new Vec3(), normalSum=new Vec3(); Vec3 apex=ordered[0]; for(int i=0;i<ordered.Count;i++){area += Vec3.Cross(ordered[i]-apex,ordered[(i+1)%ordered.Count]-apex); center += ordered[i]; normalSum += normal(ordered[i]);}center *= 1.0/ordered.Count; double orient=Vec3.Dot(area,normalSum)*(face.Text.EndsWith(",.T.)")?1:-1); if(Math.Abs(orient)<1e-16 || (orient>0) != (wrapper.Type=="FACE_OUTER_BOUND")) throw Invalid("gekromd vlak (" + surface.Type + ") heeft verkeerde orientatie");}
+{Vec3 area=new Vec3(), normalSum=new Vec3(); Vec3 apex=ordered[0]; for(int i=0;i<ordered.Count;i++){area += Vec3.Cross(ordered[i]-apex,ordered[(i+1)%ordered.Count]-apex); normalSum += normal(ordered[i]);}double orient=Vec3.Dot(area,normalSum)*(face.Text.EndsWith(",.T.)")?1:-1); if(Math.Abs(orient)<1e-16 || (orient>0) != (wrapper.Type=="FACE_OUTER_BOUND")) throw Invalid("gekromd vlak (" + surface.Type + ") heeft verkeerde orientatie");}
     // Each loop's triangle fan adds signed tetrahedron volumes measured from one shared point.
     // Over a closed, consistently oriented shell this total is the enclosed volume, and a positive
     // result means the normals point outward.
